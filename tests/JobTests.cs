@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using Microsoft.Win32;
 using Xunit;
 
@@ -66,9 +65,11 @@ namespace EmberSetup.Tests
         /// <summary>Install as Program.RunSilent does for /S /D=, after taking the release version as Main does.</summary>
         private Payload InstallSilently(string release, bool registerBrowser = false)
         {
-            var payload = Payload.TryRead(TestPayload.Pack(_work,
+            var payload = Payload.TryRead(TestPayload.Pack(_work, new[]
+            {
                 ("Huan.exe", TestPayload.Text("MZ alt")), ("LIESMICH.txt", TestPayload.Text("Lies mich.")),
-                (Payload.ReleaseInfo, TestPayload.Text(release))));
+                (Payload.ReleaseInfo, TestPayload.Text(release))
+            }));
             if (payload.TryReadReleaseInfo(out var version, out _)) Setup.Version = version;
             Setup.Install(payload, new InstallOptions { LaunchAfter = false, InstallDir = _dir, RegisterBrowser = registerBrowser },
                 NoProgress);
@@ -94,8 +95,11 @@ namespace EmberSetup.Tests
         public void UpdateFindsInstallKeepsChoicesAndReplacesFiles()
         {
             InstallSilently("1.15.0", registerBrowser: true);
-            var payload = Payload.TryRead(TestPayload.Pack(_work, (Payload.UpdateMarker, TestPayload.Text("")),
-                ("Huan.exe", TestPayload.Text("MZ neu")), (Payload.ReleaseInfo, TestPayload.Text("1.16.0\r\nSchneller\n\n Leiser \n"))));
+            var payload = Payload.TryRead(TestPayload.Pack(_work, new[]
+            {
+                (Payload.UpdateMarker, TestPayload.Text("")), ("Huan.exe", TestPayload.Text("MZ neu")),
+                (Payload.ReleaseInfo, TestPayload.Text("1.16.0\r\nSchneller\n\n Leiser \n"))
+            }));
 
             Assert.True(payload.IsUpdate);
             Assert.True(payload.TryReadReleaseInfo(out var version, out var changes));
@@ -150,10 +154,7 @@ namespace EmberSetup.Tests
             Directory.CreateDirectory(_dir);
             string target = Path.Combine(_dir, "Huan.exe");
             File.WriteAllText(target, "MZ alt");
-            string path = Path.Combine(_work, "kurz.exe");
-            byte[] setup = File.ReadAllBytes(TestPayload.SetupExe);
-            File.WriteAllBytes(path, setup.Concat(TestPayload.Build(setup.Length,
-                new[] { ("Huan.exe", TestPayload.Text("MZ neu")) }, sizeExtra: 100)).ToArray());
+            string path = TestPayload.Pack(_work, new[] { ("Huan.exe", TestPayload.Text("MZ neu")) }, sizeExtra: 100);
 
             Assert.Throws<InvalidDataException>(() =>
                 Setup.Install(Payload.TryRead(path), new InstallOptions { InstallDir = _dir }, NoProgress));

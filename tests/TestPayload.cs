@@ -52,15 +52,15 @@ namespace EmberSetup.Tests
             return table.ToArray();
         }
 
-        /// <summary>A copy of the setup with the entries appended.</summary>
-        public static string Pack(string dir, params (string name, byte[] data)[] entries)
+        /// <summary>A copy of the setup with the entries appended, as Build writes them.</summary>
+        public static string Pack(string dir, (string name, byte[] data)[] entries, long sizeExtra = 0)
         {
             string path = Path.Combine(dir, "HuanSetup-" + Guid.NewGuid().ToString("N") + ".exe");
             byte[] setup = File.ReadAllBytes(SetupExe);
             using (var fs = new FileStream(path, FileMode.Create))
             {
                 fs.Write(setup, 0, setup.Length);
-                byte[] payload = Build(setup.Length, entries);
+                byte[] payload = Build(setup.Length, entries, sizeExtra);
                 fs.Write(payload, 0, payload.Length);
             }
             return path;
