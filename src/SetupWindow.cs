@@ -209,11 +209,12 @@ namespace EmberSetup
             switch (_step)
             {
                 // Several steps share a marker position. Stay marks the first uninstall entry and
-                // Error the installation entry, so the list never points past its labels.
+                // Error the entry whose work failed (installation, or removal in the uninstaller),
+                // so the list never points past its labels.
                 case Step.Welcome: case Step.UninstallConfirm: case Step.Stay: active = 0; break;
                 case Step.License: case Step.Uninstalling: active = 1; break;
                 case Step.Options: case Step.UninstallDone: active = 2; break;
-                case Step.Installing: case Step.Error: active = 3; break;
+                case Step.Installing: case Step.Error: active = _isUninstaller ? 1 : 3; break;
                 case Step.Done: active = 4; break;
                 default: active = 0; break;
             }
