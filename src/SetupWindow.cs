@@ -220,25 +220,25 @@ namespace EmberSetup
             }
             for (int i = 0; i < labels.Length; i++)
             {
-                bool is_active = i == active, done = i < active;
+                bool isActive = i == active, done = i < active;
                 var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 14) };
                 row.Children.Add(new Border
                 {
                     Width = 22, Height = 22, CornerRadius = new CornerRadius(11),
-                    Background = is_active ? WidgetFactory.Accent : (done ? WidgetFactory.AccentSoft : Brushes.Transparent),
-                    BorderBrush = is_active || done ? WidgetFactory.Accent : WidgetFactory.Faint, BorderThickness = new Thickness(1.5),
+                    Background = isActive ? WidgetFactory.Accent : (done ? WidgetFactory.AccentSoft : Brushes.Transparent),
+                    BorderBrush = isActive || done ? WidgetFactory.Accent : WidgetFactory.Faint, BorderThickness = new Thickness(1.5),
                     Child = new TextBlock
                     {
                         Text = done ? "✓" : (i + 1).ToString(), FontSize = 11, FontWeight = FontWeights.SemiBold,
-                        Foreground = is_active ? Brushes.White : (done ? WidgetFactory.Accent : WidgetFactory.Faint),
+                        Foreground = isActive ? Brushes.White : (done ? WidgetFactory.Accent : WidgetFactory.Faint),
                         HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
                     }
                 });
                 row.Children.Add(new TextBlock
                 {
                     Text = labels[i], Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
-                    FontSize = 13.5, FontWeight = is_active ? FontWeights.SemiBold : FontWeights.Normal,
-                    Foreground = is_active ? WidgetFactory.Text : (done ? WidgetFactory.DimBrush : WidgetFactory.Faint)
+                    FontSize = 13.5, FontWeight = isActive ? FontWeights.SemiBold : FontWeights.Normal,
+                    Foreground = isActive ? WidgetFactory.Text : (done ? WidgetFactory.DimBrush : WidgetFactory.Faint)
                 });
                 _stepList.Children.Add(row);
             }
