@@ -422,7 +422,7 @@ namespace EmberSetup
             var p = Page(uninstall ? "Wird entfernt …" : "Die Erde wird gerettet …");
             // Die Elemente werden wiederverwendet und duerfen nur ein Mal im Baum stehen
             foreach (var e in new FrameworkElement[] { _bar, _percent, _joke, _detail })
-                ((e.Parent as Panel))?.Children.Remove(e);
+                (e.Parent as Panel)?.Children.Remove(e);
             _bar.Value = 0;
             _bar.Margin = new Thickness(0, 16, 0, 0);
             p.Children.Add(_bar);
