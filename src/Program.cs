@@ -78,8 +78,7 @@ namespace EmberSetup
                     "\n\nProtokoll: " + Setup.LogPath, "Huan – Setup", MessageBoxButton.OK, MessageBoxImage.Error);
                 e.Handled = true;
             };
-            var w = new SetupWindow(payload, self, ownDir);
-            return ui.Run(w);
+            return ui.Run(new SetupWindow(payload, self, ownDir));
         }
 
         private static int RunSilent(Payload? payload, string self, string ownDir, string? dirArg)
