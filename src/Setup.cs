@@ -93,7 +93,7 @@ namespace EmberSetup
             // ORs TLS 1.2 into the protocols already enabled instead of replacing them.
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             string tmp = Path.Combine(Path.GetTempPath(), "MicrosoftEdgeWebview2Setup.exe");
-            using (var web = new System.Net.WebClient())
+            using (var web = new WebClient())
                 web.DownloadFile(
                     "https://go.microsoft.com/fwlink/p/?LinkId=2124703", tmp);
             var p = Process.Start(new ProcessStartInfo(tmp, "/silent /install")
