@@ -108,7 +108,7 @@ namespace EmberSetup
                 if (fs.Length < 0x40) return (0, 0, 0);
                 fs.Seek(0x3C, SeekOrigin.Begin);
                 int e = r.ReadInt32();
-                if (e <= 0 || e + FooterSize + 0x90 > fs.Length) return (0, 0, 0);
+                if (e <= 0 || e + 24 + 0x90 > fs.Length) return (0, 0, 0);
                 fs.Seek(e, SeekOrigin.Begin);
                 if (r.ReadUInt32() != 0x00004550) return (0, 0, 0); // "PE\0\0"
                 int opt = e + 24;
@@ -218,7 +218,7 @@ namespace EmberSetup
                 fs.Seek(0x3C, SeekOrigin.Begin);
                 int e = r.ReadInt32();
                 // Prüfsumme im Optional Header löschen.
-                fs.Seek(e + FooterSize + 0x40, SeekOrigin.Begin);
+                fs.Seek(e + 24 + 0x40, SeekOrigin.Begin);
                 w.Write((uint)0);
                 w.Flush();
             }
